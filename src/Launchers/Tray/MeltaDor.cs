@@ -112,7 +112,7 @@ class MeltaDor : ApplicationContext
             if (!created) return;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MeltaDor());
+            using (var tray = new MeltaDor()) Application.Run(tray);
         }
     }
 }

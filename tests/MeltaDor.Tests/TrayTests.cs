@@ -1,0 +1,40 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+public class TrayTests
+{
+    static readonly Type Tray = Type.GetType("MeltaDor, MeltaDor");
+
+    readonly ApplicationContext tray = (ApplicationContext)Activator.CreateInstance(Tray, true);
+
+    NotifyIcon Icon => (NotifyIcon)Tray.GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+
+    void Click(int item) => Icon.ContextMenuStrip.Items[item].PerformClick();
+
+    [Fact]
+    public void StartReturnsWhileAnotherInstanceHoldsTheMutex()
+    {
+        using (new Mutex(true, "MeltaDorMutex"))
+        {
+            var main = new Thread(() => Tray.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            main.IsBackground = true;
+            main.Start();
+            Assert.True(main.Join(5000));
+        }
+    }
+
+    [Fact]
+    public void ExitEndsTheRun()
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        int ticks = 0;
+        timer.Tick += (s, e) => { if (++ticks == 1) Click(8); else tray.ExitThread(); };
+        timer.Start();
+        Application.Run(tray);
+        timer.Dispose();
+        Assert.Equal(1, ticks);
+    }
+}
