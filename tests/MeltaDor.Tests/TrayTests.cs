@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -7,12 +8,24 @@ using Xunit;
 public class TrayTests
 {
     static readonly Type Tray = Type.GetType("MeltaDor, MeltaDor");
+    const string Service = "/tmp/Selmeto.service";
 
     readonly ApplicationContext tray = (ApplicationContext)Activator.CreateInstance(Tray, true);
 
     NotifyIcon Icon => (NotifyIcon)Tray.GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
 
     void Click(int item) => Icon.ContextMenuStrip.Items[item].PerformClick();
+
+    static void WaitFor(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+        Assert.True(done());
+    }
+
+    static long Started()
+    {
+        try { return long.Parse(File.ReadAllText(Service)); } catch { return 0; }
+    }
 
     [Fact]
     public void StartReturnsWhileAnotherInstanceHoldsTheMutex()
@@ -36,5 +49,18 @@ public class TrayTests
         Application.Run(tray);
         timer.Dispose();
         Assert.Equal(1, ticks);
+    }
+
+    [Fact]
+    public void StartStopAndRestartTheService()
+    {
+        File.Delete(Service);
+        Click(0);
+        WaitFor(() => Started() > 0);
+        Click(1);
+        WaitFor(() => Started() == 0);
+        File.WriteAllText(Service, "1");
+        Click(2);
+        WaitFor(() => Started() > 1);
     }
 }
