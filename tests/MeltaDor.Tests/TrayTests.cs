@@ -63,4 +63,18 @@ public class TrayTests
         Click(2);
         WaitFor(() => Started() > 1);
     }
+
+    [Fact]
+    public void OpenDashboardUsesTheConfiguredPortElse3000()
+    {
+        string dir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/FantaCore";
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(dir + "/fantacore.config.json", "{ \"port\": 8123 }");
+        File.WriteAllText("/tmp/browser.log", "");
+        Click(4);
+        WaitFor(() => File.ReadAllText("/tmp/browser.log").Contains("http://127.0.0.1:8123"));
+        File.Delete(dir + "/fantacore.config.json");
+        Click(4);
+        WaitFor(() => File.ReadAllText("/tmp/browser.log").Contains("http://127.0.0.1:3000"));
+    }
 }

@@ -73,7 +73,14 @@ class MeltaDor : ApplicationContext
             }
         }
         catch { }
-        Process.Start(new ProcessStartInfo("http://127.0.0.1:" + port) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo("http://127.0.0.1:" + port) { UseShellExecute = true });
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            Process.Start("xdg-open", "http://127.0.0.1:" + port);
+        }
     }
 
     void Uninstall()
