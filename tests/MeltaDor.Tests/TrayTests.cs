@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -76,5 +78,35 @@ public class TrayTests
         File.Delete(dir + "/fantacore.config.json");
         Click(4);
         WaitFor(() => File.ReadAllText("/tmp/browser.log").Contains("http://127.0.0.1:3000"));
+    }
+
+    [Fact]
+    public void UninstallAsksThenRunsTheUninstallerOrSaysItIsMissing()
+    {
+        string dir = Path.GetDirectoryName(Tray.Assembly.Location);
+        File.Delete(dir + "/unins000.exe");
+        File.WriteAllText("/tmp/unins000.log", "");
+        var answers = new[] { DialogResult.OK, DialogResult.OK, DialogResult.Cancel, DialogResult.OK };
+        var seen = new List<string>();
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.DialogResult == DialogResult.None).ToList())
+            {
+                seen.Add(box.Text);
+                box.DialogResult = answers[seen.Count - 1];
+            }
+        };
+        timer.Start();
+        Click(6);
+        Assert.True(Icon.Visible);
+        Click(6);
+        Assert.True(Icon.Visible);
+        File.Copy(Environment.GetEnvironmentVariable("PATH").Split(':')[0] + "/unins000.exe", dir + "/unins000.exe");
+        Click(6);
+        timer.Dispose();
+        Assert.False(Icon.Visible);
+        WaitFor(() => File.ReadAllText("/tmp/unins000.log").Contains(dir));
+        Assert.Equal(new[] { "Uninstall Fantacore?", "Fantacore", "Uninstall Fantacore?", "Uninstall Fantacore?" }, seen);
     }
 }
