@@ -38,24 +38,32 @@ class MeltaDor : ApplicationContext
 
     static void ServiceAction(string action)
     {
-        Process.Start(new ProcessStartInfo("net.exe", action + " " + ServiceName)
+        try
         {
-            Verb = "runas",
-            UseShellExecute = true,
-            WindowStyle = ProcessWindowStyle.Hidden
-        });
+            Process.Start(new ProcessStartInfo("net.exe", action + " " + ServiceName)
+            {
+                Verb = "runas",
+                UseShellExecute = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            });
+        }
+        catch (System.ComponentModel.Win32Exception) { } // elevation declined
     }
 
     static void RestartService()
     {
         // stop, wait 2 sec, start
-        Process.Start(new ProcessStartInfo("cmd.exe",
-            "/c net stop " + ServiceName + " & timeout /t 2 /nobreak >nul & net start " + ServiceName)
+        try
         {
-            Verb = "runas",
-            UseShellExecute = true,
-            WindowStyle = ProcessWindowStyle.Hidden
-        });
+            Process.Start(new ProcessStartInfo("cmd.exe",
+                "/c net stop " + ServiceName + " & timeout /t 2 /nobreak >nul & net start " + ServiceName)
+            {
+                Verb = "runas",
+                UseShellExecute = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            });
+        }
+        catch (System.ComponentModel.Win32Exception) { } // elevation declined
     }
 
     static void OpenDashboard()
@@ -100,7 +108,15 @@ class MeltaDor : ApplicationContext
             return;
         }
         trayIcon.Visible = false;
-        Process.Start(new ProcessStartInfo(unins) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(unins) { UseShellExecute = true });
+        }
+        catch (System.ComponentModel.Win32Exception) // elevation declined
+        {
+            trayIcon.Visible = true;
+            return;
+        }
         Application.Exit();
     }
 
